@@ -43,6 +43,9 @@ public sealed record GameVoiceFrame(
         double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out n) && double.IsFinite(n);
 }
 
+/// <summary>
+/// Bridges are IDisposable, so every bridge a caller creates must be disposed.
+/// </summary>
 public interface IGameVoiceBridge: IDisposable {
     int GameProcessId { get; }
     GameVoiceFrame? Poll(bool voiceReady = true);

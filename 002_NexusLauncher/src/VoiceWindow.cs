@@ -49,7 +49,7 @@ public sealed class VoiceWindow : Window {
     private readonly TextBlock gameStatus = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 12) };
     private readonly CheckBox radio = new() { Content = "Écouter avec le filtre radio", IsChecked = true, Margin = new Thickness(0, 6, 0, 14) };
     private IGameVoiceBridge? gameBridge;
-    private TfarPipeBridge? voiceTransport;
+    private GameBridge? voiceTransport;
     private readonly bool canInstall;
     private readonly bool canDisable;
     private DiscordVoiceClient? voice;
@@ -118,7 +118,7 @@ public sealed class VoiceWindow : Window {
             try {
                 // The bridge reuses the long-lived transport, so StopGameBridge will not dispose
                 // it.
-                gameBridge = voiceTransport ??= new TfarPipeBridge();
+                gameBridge = voiceTransport ??= new GameBridge();
                 await Engine().JoinGameRadioAsync(currentGameSession.Secret, ct);
                 await RefreshGameRouting(ct);
                 gameStateTimer.Start();
@@ -243,8 +243,8 @@ public sealed class VoiceWindow : Window {
         radio.Foreground = owner.Foreground;
         // A change applies at once to an existing client. Engine reads the checkbox when it
         // creates one.
-        radio.Checked += (_, _) => { if (voice != null) voice.Effect = VoiceEffect.TacticalRadio; };
-        radio.Unchecked += (_, _) => { if (voice != null) voice.Effect = VoiceEffect.Direct; };
+        radio.Checked += (_, _) => { if (voice != null) voice.Effect = VoiceEffect.Radio; };
+        radio.Unchecked += (_, _) => { if (voice != null) voice.Effect = VoiceEffect.Natural; };
         panel.Children.Add(radio);
         panel.Children.Add(talk);
         leave.Margin = new Thickness(0, 12, 0, 0);
@@ -268,7 +268,7 @@ public sealed class VoiceWindow : Window {
             await validateSession(ct);
             StopGameBridge();
             try {
-                gameBridge = voiceTransport ??= new TfarPipeBridge();
+                gameBridge = voiceTransport ??= new GameBridge();
                 // A fresh invite that is never shown or copied keeps this test call to the local
                 // user alone.
                 await Engine().JoinPrivateTestAsync(DiscordVoiceClient.CreatePrivateInvite(), ct);
@@ -347,7 +347,7 @@ public sealed class VoiceWindow : Window {
         gameStateTimer.Tick += async (_, _) => await RefreshGameStateAsync();
         heartbeat.Tick += async (_, _) => await ValidateSessionAsync();
         Loaded += (_, _) => {
-            voiceTransport ??= new TfarPipeBridge();
+            voiceTransport ??= new GameBridge();
             status.Text = "Connectez Discord pour commencer. Aucun appel vocal ne démarre automatiquement.";
             UpdateState(); timer.Start(); heartbeat.Start();
         };
@@ -445,7 +445,7 @@ public sealed class VoiceWindow : Window {
     /// </summary>
     private DiscordVoiceClient Engine() {
         if (voice == null) {
-            voice = new DiscordVoiceClient { Effect = radio.IsChecked == true ? VoiceEffect.TacticalRadio : VoiceEffect.Direct };
+            voice = new DiscordVoiceClient { Effect = radio.IsChecked == true ? VoiceEffect.Radio : VoiceEffect.Natural };
             voice.StatusChanged += message => { if (!closed) status.Text = message; };
             voice.GuildChannelChanged += id => {
                 if (closed) return;
