@@ -60,7 +60,11 @@ public sealed class ApiClient : IDisposable
     {
         if (response.IsSuccessStatusCode) return;
         string? message = null;
-        try { message = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct)).RootElement.GetProperty("error").GetString(); }
+        try
+        {
+            using var document = JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct));
+            message = document.RootElement.GetProperty("error").GetString();
+        }
         catch (Exception error) when (error is JsonException or KeyNotFoundException or InvalidOperationException) { }
         if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
             throw new AccessDeniedException(message ?? "Session NEXUS refusée. Reconnectez-vous.");
