@@ -122,19 +122,18 @@ app.MapGet("/api/voice/state", (HttpContext context) =>
 });
 
 // The release is the launcher build NEXUS_RELEASE_FILE names, announced with its own version.
-string? ReleaseVersion() => Environment.GetEnvironmentVariable("NEXUS_RELEASE_FILE") is { Length: > 0 } file && File.Exists(file)
-    ? FileVersionInfo.GetVersionInfo(file).ProductVersion?.Split('+')[0] : null;
+var release = Environment.GetEnvironmentVariable("NEXUS_RELEASE_FILE") ?? "";
+string? ReleaseVersion() => File.Exists(release) ? FileVersionInfo.GetVersionInfo(release).ProductVersion?.Split('+')[0] : null;
 
 app.MapGet("/assets/launcher-update.json", (HttpContext context) =>
 {
     if (ReleaseVersion() is not { } version) return Error(404, "Aucune version publiée.");
-    var file = Environment.GetEnvironmentVariable("NEXUS_RELEASE_FILE")!;
     var payload = JsonSerializer.SerializeToUtf8Bytes(new
     {
         version,
         url = $"https://{context.Request.Host}/assets/NEXUS-Launcher-win-x64-{version}.exe",
-        size = new FileInfo(file).Length,
-        sha256 = Sha256(file),
+        size = new FileInfo(release).Length,
+        sha256 = Sha256(release),
         notes = "Version publiée par le serveur local."
     }, json);
     using var rsa = RSA.Create();
@@ -143,7 +142,7 @@ app.MapGet("/assets/launcher-update.json", (HttpContext context) =>
 });
 
 app.MapGet("/assets/NEXUS-Launcher-win-x64-{version}.exe", (string version) => version == ReleaseVersion()
-    ? Results.File(Environment.GetEnvironmentVariable("NEXUS_RELEASE_FILE")!, "application/octet-stream", enableRangeProcessing: true)
+    ? Results.File(release, "application/octet-stream", enableRangeProcessing: true)
     : Error(404, "Version inconnue."));
 
 app.Run();
