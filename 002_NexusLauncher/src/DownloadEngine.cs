@@ -171,8 +171,8 @@ public sealed class DownloadEngine(HttpClient http, Uri origin)
             RejectLink(part);
             var existing = File.Exists(part) ? new FileInfo(part).Length : 0;
             // Only the bytes still missing are counted. For example, a 10 MiB file with a 4 MiB
-            // partial needs 6 MiB. An oversized partial counts as 0.
-            wanted += Math.Max(0, item.Size - Math.Min(existing, item.Size));
+            // partial needs 6 MiB. An oversized partial is set aside below, so the whole file counts.
+            wanted += existing > item.Size ? item.Size : item.Size - existing;
         }
         // A 100 MiB margin is required on top of the bytes still to fetch.
         if (new DriveInfo(Path.GetPathRoot(root)!).AvailableFreeSpace < wanted + 100L * 1024 * 1024)

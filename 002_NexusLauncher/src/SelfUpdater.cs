@@ -176,7 +176,7 @@ public sealed class SelfUpdater
   public static async Task<int> ApplyAsync(string planPath)
   {
     UpdatePlan? plan = null; string? backup = null; string? candidate = null; bool replaced = false, parentExited = false;
-    Mutex? gate = null; bool locked = false;
+    FileStream? gate = null;
     try
     {
       NoLinks(planPath);
@@ -195,12 +195,11 @@ public sealed class SelfUpdater
       if (await HashAsync(Environment.ProcessPath ?? throw new IOException("Assistant introuvable."), CancellationToken.None) != plan.OriginalSha256 && await HashAsync(plan.Target, CancellationToken.None) != plan.OriginalSha256) throw new IOException("Le launcher d’origine a changé.");
       if (new FileInfo(plan.Package).Length != release.Size || await HashAsync(plan.Package, CancellationToken.None) != release.Sha256) throw new IOException("Fichier de mise à jour altéré.");
       VerifyExecutable(plan.Package, release);
-      // Two helpers for the same target path, in any letter case, derive the same session-local
-      // name and exclude each other.
-      gate = new Mutex(false, "Local\\NEXUS-Update-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(plan.Target.ToUpperInvariant()))).Substring(0, 24));
-      try { locked = gate.WaitOne(0); }
-      catch (AbandonedMutexException) { locked = true; }
-      if (!locked) throw new IOException("Une autre mise à jour est en cours.");
+      // Two helpers for the same target path, in any letter case, derive the same lock file name
+      // and exclude each other. Unlike a Mutex, the open file may be closed from whichever thread
+      // the awaits below resume on, and the system releases it if the helper dies.
+      try { gate = new FileStream(Path.Combine(Root, "NEXUS-Update-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(plan.Target.ToUpperInvariant()))).Substring(0, 24) + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
+      catch (IOException) { throw new IOException("Une autre mise à jour est en cours."); }
       // HandOffAsync polls for this file. It is written only after the package, signature and lock
       // have all checked out, and the launcher exits once it sees it.
       await File.WriteAllTextAsync(planPath + ".ready", "ready");
@@ -260,7 +259,7 @@ public sealed class SelfUpdater
       if (parentExited && plan?.OpenWindow == true && File.Exists(plan.Target)) { try { Process.Start(new ProcessStartInfo(plan.Target) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(plan.Target) }); } catch { } }
       return 1;
     }
-    finally { if (locked) gate?.ReleaseMutex(); gate?.Dispose(); }
+    finally { gate?.Dispose(); }
   }
   private static async Task WriteStatus(UpdateStatus status)
   {

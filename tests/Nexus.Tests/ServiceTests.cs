@@ -24,6 +24,12 @@ public sealed class ServiceTests(StandIn standIn) : IDisposable
         public void Report(TransferProgress value) => Seen.Add(value.Phase);
     }
 
+    // Each await resumes on a new thread, as the helper's awaits may on the thread pool.
+    private sealed class NewThreads : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback work, object? state) => new Thread(() => { SetSynchronizationContext(this); work(state); }).Start();
+    }
+
     private async Task<ModManifest> SignInAsync(string username = "jean")
     {
         api.SetToken((await api.LoginAsync(username, "nexus-essai", default)).Token);
@@ -103,6 +109,19 @@ public sealed class ServiceTests(StandIn standIn) : IDisposable
         var package = await updater.PrepareAsync(envelope, new Phases(), default);
         Assert.Equal(File.ReadAllBytes(StandIn.Release), File.ReadAllBytes(package));
         Assert.Equal(envelope, File.ReadAllText(Path.Combine(Path.GetDirectoryName(package)!, "release.json")));
+
+        // The helper swaps the package in, but it can't start here: the health check fails, the
+        // old build comes back and the helper still returns its exit code.
+        var target = Path.Combine(folder, "Nexus.Launcher.exe");
+        File.WriteAllText(target, "ancienne version");
+        var plan = Path.Combine(Path.GetDirectoryName(package)!, "plan.json");
+        File.WriteAllText(plan, JsonSerializer.Serialize(new UpdatePlan(target, await SelfUpdater.HashAsync(target, default), package, envelope, 0, false), ApiClient.Json));
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new NewThreads());
+        var applied = SelfUpdater.ApplyAsync(plan);
+        SynchronizationContext.SetSynchronizationContext(previous);
+        Assert.Equal(1, await applied);
+        Assert.Equal("ancienne version", File.ReadAllText(target));
     }
 
     [Fact]
