@@ -12,7 +12,7 @@ public sealed class StandIn : IDisposable
     public static readonly string Repository = FindRepository(AppContext.BaseDirectory);
     public static readonly string Configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')))!;
     public readonly string Data = Directory.CreateTempSubdirectory("nexus-data-").FullName;
-    public static readonly string Release = Path.Combine(Repository, "002_NexusLauncher", "bin", Configuration, "net10.0-windows", "Nexus.Launcher.dll");
+    public static readonly string Release = Path.Combine(Repository, "Nexus.Launcher", "bin", Configuration, "net10.0-windows", "Nexus.Launcher.dll");
     private readonly Process server;
 
     public StandIn()
