@@ -91,13 +91,13 @@ public partial class MainWindow : Window
             // shows the error panel and never blocks the other buttons.
             using var client = new ApiClient();
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(12));
-            var (release, envelopeUrl) = await new SelfUpdater(client.Http).CheckAsync(timeout.Token);
+            var (release, envelope) = await new SelfUpdater(client.Http).CheckAsync(timeout.Token);
             // Offers only strictly newer releases. An equal or older release version clears any
             // earlier offer.
             if (Version.Parse(release.Version) > new Version(SelfUpdater.DisplayVersion))
             {
                 availableRelease = release;
-                availableEnvelope = envelopeUrl;
+                availableEnvelope = envelope;
                 LauncherUpdateText.Text = "Version " + release.Version + " disponible. " + release.Notes;
             }
             else

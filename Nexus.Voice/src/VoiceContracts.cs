@@ -41,12 +41,12 @@ public sealed class VoiceRoutingSnapshot{
     /// <summary>
     /// The transmitter is matched against both listener radios, and the louder match wins.
     /// </summary>
-    private VoiceRoute RadioRoute(RadioEndpoint transmitter,double distance){if(!transmitter.Enabled||distance>transmitter.Range)return VoiceRoute.Silent;var left=MatchReceiver(transmitter,Listener.ShortRadio);var right=MatchReceiver(transmitter,Listener.LongRadio);return left.Gain>=right.Gain?left:right;}
+    private VoiceRoute RadioRoute(RadioEndpoint transmitter,double distance){if(!transmitter.Enabled||distance>transmitter.Range)return VoiceRoute.Silent;var shortMatch=MatchReceiver(transmitter,Listener.ShortRadio);var longMatch=MatchReceiver(transmitter,Listener.LongRadio);return shortMatch.Gain>=longMatch.Gain?shortMatch:longMatch;}
     /// <summary>
     /// A non-empty transmit frequency overrides the base one. Stereo 1 gives pan -1, 2 gives 1,
     /// other values centre, and a negative value means no match.
     /// </summary>
-    private static VoiceRoute MatchReceiver(RadioEndpoint a,RadioEndpoint b){if(!b.Enabled||b.Volume<=0||a.Encryption!=b.Encryption)return VoiceRoute.Silent;var frequency=RadioEndpoint.Normalize(a.TransmitFrequency==""?a.Frequency:a.TransmitFrequency);int stereo=b.NormalizedFrequency()==frequency?b.Stereo : b.AdditionalFrequency!=""&&RadioEndpoint.Normalize(b.AdditionalFrequency)==frequency?b.AdditionalStereo : -1;return stereo<0?VoiceRoute.Silent:new VoiceRoute(true,VoiceEffect.Radio,b.Volume,stereo==1?-1:stereo==2?1:0);}}
+    private static VoiceRoute MatchReceiver(RadioEndpoint transmitter,RadioEndpoint receiver){if(!receiver.Enabled||receiver.Volume<=0||transmitter.Encryption!=receiver.Encryption)return VoiceRoute.Silent;var frequency=RadioEndpoint.Normalize(transmitter.TransmitFrequency==""?transmitter.Frequency:transmitter.TransmitFrequency);int stereo=receiver.NormalizedFrequency()==frequency?receiver.Stereo : receiver.AdditionalFrequency!=""&&RadioEndpoint.Normalize(receiver.AdditionalFrequency)==frequency?receiver.AdditionalStereo : -1;return stereo<0?VoiceRoute.Silent:new VoiceRoute(true,VoiceEffect.Radio,receiver.Volume,stereo==1?-1:stereo==2?1:0);}}
 public static class VoiceSpatialDsp{public static void Balance(Span<short> samples,int channels,float pan){
         if(channels!=2)return;
         if(!float.IsFinite(pan)){samples.Clear();return;}
