@@ -542,7 +542,7 @@ public sealed class VoiceWindow : Window {
         talk.IsEnabled = inVoice && !busy && gameBridge == null;
         // The capacity shown is 25 in game radio mode and 2 otherwise.
         roster.Text = inVoice ? "Appel connecté · " + voice!.Participants + "/" +
-            (voice.GameRadioMode ? 25 : 2) + " participant(s)" : "Aucun appel vocal connecté";
+            (voice.GameRadioMode ? VoiceRoutingSnapshot.MaximumPeers : 2) + " participant(s)" : "Aucun appel vocal connecté";
         // lastCallState starts at -1, so the first call only records 0. The status is rewritten
         // only on a change to connected, which leaves other messages in place.
         var callState = inVoice ? 1 : 0;

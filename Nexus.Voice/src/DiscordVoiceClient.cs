@@ -114,7 +114,7 @@ public sealed partial class DiscordVoiceClient : IDisposable
             // the call.
             if (Participants > 1 && SoloMonitoring) { StopCall(); StatusChanged?.Invoke("Une autre personne a rejoint : l’essai solo est arrêté. Créez un nouveau code privé."); return; }
             // Radio lobbies allow up to 25 participants, other calls 2; going over ends the call.
-            var maximum = gameRoutingRequired ? 25 : 2;
+            var maximum = gameRoutingRequired ? VoiceRoutingSnapshot.MaximumPeers : 2;
             if (Participants > maximum) { StopCall(); StatusChanged?.Invoke("La capacité de cet appel vocal est dépassée. Micro coupé."); }
         }
         finally { Native.Discord_Free(active_ids.Ptr); }

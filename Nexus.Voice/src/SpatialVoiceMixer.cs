@@ -55,7 +55,7 @@ internal sealed class SpatialVoiceMixer: IDisposable {
             if (!voices.TryGetValue(user, out Queue<Packet>? queue)) {
                 // With 25 users already queued, packets from a new user are dropped and no
                 // existing user is evicted.
-                if (voices.Count >= 25) {
+                if (voices.Count >= VoiceRoutingSnapshot.MaximumPeers) {
                     ArrayPool<short>.Shared.Return(data, true);
                     return;
                 }
