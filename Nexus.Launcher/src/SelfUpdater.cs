@@ -88,8 +88,7 @@ public sealed class SelfUpdater
     var package = Path.Combine(folder, "Nexus.Launcher.new.exe");
     NoLinks(package);
     if (File.Exists(package) && new FileInfo(package).Length == release.Size && await HashAsync(package, ct) == release.Sha256) { VerifyExecutable(package, release); progress.Report(new("Mise à jour déjà téléchargée", $"Version {release.Version}", release.Size, release.Size, 1, 1, 0)); return package; }
-    var final = Path.Combine(folder, "Nexus.Launcher.new.exe");
-    var partial = final + ".part";
+    var partial = package + ".part";
     NoLinks(partial);
     var alreadyDownloaded = File.Exists(partial) ? new FileInfo(partial).Length : 0L;
     // A partial larger than the announced size cannot be resumed. It is moved aside and the
@@ -125,11 +124,11 @@ public sealed class SelfUpdater
     // A bad hash moves the file aside so the next attempt starts from zero.
     if (await HashAsync(partial, ct) != release.Sha256) { File.Move(partial, partial + ".invalid-" + Guid.NewGuid().ToString("N")); throw new IOException("La mise à jour est endommagée. Réessayez pour la télécharger à nouveau."); }
     VerifyExecutable(partial, release);
-    NoLinks(final);
-    File.Move(partial, final, true);
+    NoLinks(package);
+    File.Move(partial, package, true);
     // The signed notice is stored beside the package.
     await File.WriteAllTextAsync(Path.Combine(folder, "release.json"), envelope, ct);
-    return final;
+    return package;
   }
   public static async Task HandOffAsync(string package, string envelope, CancellationToken ct)
   {

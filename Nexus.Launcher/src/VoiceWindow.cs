@@ -132,10 +132,9 @@ public sealed class VoiceWindow : Window {
         });
         var mainContent = panel;
         panel = new StackPanel();
-        var diagnosticsContent = panel;
         var diagnostics = new Expander {
             Header = "Diagnostics et vocal Discord classique",
-            Content = diagnosticsContent,
+            Content = panel,
             Foreground = owner.Foreground,
             Margin = new Thickness(0, 20, 0, 0)
         };
@@ -249,12 +248,11 @@ public sealed class VoiceWindow : Window {
         panel.Children.Add(talk);
         leave.Margin = new Thickness(0, 12, 0, 0);
         leave.Style = (Style)owner.FindResource("SecondaryButton");
-        var content = new ScrollViewer {
+        Content = new ScrollViewer {
             Content = mainContent,
             Background = owner.Background,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         };
-        Content = content;
         login.Click += async (_, _) => await Run(async ct => {
             await validateSession(ct);
             await Engine().AuthenticateAsync(ct);
@@ -387,10 +385,9 @@ public sealed class VoiceWindow : Window {
             state.Peers,
             TimeSpan.FromMilliseconds(state.ExpiresInMilliseconds - (local - started)),
             local);
-        var authenticatedListener = snapshot.Listener;
         // The Discord id is compared as an invariant decimal string, because the session stores it
         // as text.
-        if (authenticatedListener.DiscordId.ToString(CultureInfo.InvariantCulture) != currentGameSession.DiscordId)
+        if (snapshot.Listener.DiscordId.ToString(CultureInfo.InvariantCulture) != currentGameSession.DiscordId)
             throw new IOException("L’identité Discord de la session radio a changé.");
         voice.UpdateAuthorizedGameRouting(snapshot);
     }
