@@ -164,7 +164,7 @@ public sealed partial class DiscordVoiceClient : IDisposable
         finally { if (!disposed) DropAuthorization(); authorizing = false; authOperation = 0; authorization = null; token = null; updated = null; ready = null; }
     }
 
-    /// <summary>Essai distinct Phase 1 : un code privé de 32 octets crée un lobby non public compatible avec le Discord SDK.</summary>
+    /// <summary>Essai distinct : un code privé de 32 octets crée un lobby non public compatible avec le Discord SDK.</summary>
     public async Task JoinPrivateTestAsync(string invite, CancellationToken ct)
     {
         CheckThread(); if (!IsReady) throw new InvalidOperationException("Connectez d'abord votre compte Discord."); if (SelectedGuildChannelId != 0) throw new InvalidOperationException("Quittez le salon vocal Discord avant de démarrer l’essai audio séparé.");
