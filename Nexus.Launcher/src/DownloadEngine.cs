@@ -17,7 +17,7 @@ public sealed class DownloadEngine(HttpClient http, Uri origin)
 {
     private static readonly HashSet<string> AllowedMods = new(StringComparer.OrdinalIgnoreCase)
     {
-        "@CBA_A3", "@task_force_radio", "@A3PL", "@NEXUS_Compat", "@N3PL_DiscordSolo", "@ZENTAREX_DiscordSolo"
+        "@CBA_A3", "@task_force_radio", "@A3PL", "@NEXUS_Compat", "@N3PL_DiscordSolo", VoiceAddon.Mod
     };
 
     public static string SafePath(string root, string relative)

@@ -29,10 +29,8 @@ public sealed record GameVoiceFrame(
             || !Regex.IsMatch(part[2], @"\A[a-zA-Z0-9_]{1,64}\z")
             || part.Length == 16 && part[15] is not ("0" or "1")
             || part.Skip(3).Take(4).Any(x => x is not ("0" or "1"))) return null;
-        // A frequency is either empty or a number from 1 to 1000 written in at most 12 characters.
-        static bool Radio(string s) => s == "" || s.Length <= 12 && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double n) && n >= 1 && n <= 1000;
         // A pressed radio key requires that radio to have a frequency.
-        if (!Radio(part[7]) || !Radio(part[8]) || (part[5] == "1" && part[7] == "" || part[6] == "1" && part[8] == "")) return null;
+        if (!IsFrequency(part[7]) || !IsFrequency(part[8]) || (part[5] == "1" && part[7] == "" || part[6] == "1" && part[8] == "")) return null;
         double[] v = new double[6];
         for (int i = 0; i < 6; i++) if (!double.TryParse(part[i + 9], NumberStyles.Float, CultureInfo.InvariantCulture, out v[i]) || !double.IsFinite(v[i])) return null;
         // Coordinates must be within ±1,000,000, heading 0–360, volume 0–1 and speak range 0–100.
@@ -41,6 +39,9 @@ public sealed record GameVoiceFrame(
     }
     internal static bool TryParseNumber(string s, out double n) =>
         double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out n) && double.IsFinite(n);
+    // A frequency is either empty or a number from 1 to 1000 written in at most 12 characters; a
+    // missing one, as a server roster may send, is neither.
+    internal static bool IsFrequency(string? s) => s == "" || s is { Length: <= 12 } && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double n) && n >= 1 && n <= 1000;
 }
 
 /// <summary>

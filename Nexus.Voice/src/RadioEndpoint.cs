@@ -11,16 +11,13 @@ public sealed record RadioEndpoint(
     int Stereo, int AdditionalStereo, float Volume, double Range, string Encryption)
 {
     /// <summary>
-    /// Frequencies follow GameVoiceFrame's rule: empty, or a number from 1 to 1000 in at most 12
-    /// characters. An enabled radio needs a frequency.
+    /// Frequencies follow the game frame's rule, GameVoiceFrame.IsFrequency. An enabled radio needs
+    /// a frequency.
     /// </summary>
     public bool Valid() =>
-        Channel(Frequency) && Channel(TransmitFrequency) && Channel(AdditionalFrequency) &&
+        GameVoiceFrame.IsFrequency(Frequency) && GameVoiceFrame.IsFrequency(TransmitFrequency) && GameVoiceFrame.IsFrequency(AdditionalFrequency) &&
         (!Enabled || Frequency != "") && Stereo is >= 0 and <= 2 && AdditionalStereo is >= 0 and <= 2 &&
         float.IsFinite(Volume) && Volume is >= 0 and <= 1 && double.IsFinite(Range) && Range >= 0 && Encryption is not null;
-
-    private static bool Channel(string value) =>
-        value == "" || value is { Length: <= 12 } && GameVoiceFrame.TryParseNumber(value, out double number) && number >= 1 && number <= 1000;
 
     /// <summary>One spelling per frequency, so "87.5" and "87.50" match.</summary>
     public static string Normalize(string frequency) =>
