@@ -20,7 +20,8 @@ var sessionId = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerI
 var secret = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
 
 JsonNode Read(string name) => JsonNode.Parse(File.ReadAllText(Path.Combine(data, name)))!;
-JsonObject? Account(string username) => Read("accounts.json")["accounts"]!.AsArray().OfType<JsonObject>().FirstOrDefault(a => (string?)a["username"] == username);
+IEnumerable<JsonObject> Accounts() => Read("accounts.json")["accounts"]!.AsArray().OfType<JsonObject>();
+JsonObject? Account(string username) => Accounts().FirstOrDefault(a => (string?)a["username"] == username);
 IResult Error(int status, string message) => Results.Json(new { error = message }, statusCode: status);
 static string Sha256(string path) { using var file = File.OpenRead(path); return Convert.ToHexString(SHA256.HashData(file)).ToLowerInvariant(); }
 
@@ -110,7 +111,7 @@ app.MapPost("/api/voice/session", (HttpContext context) =>
 // Peers are the players' current states with the Discord ids bound to their accounts.
 app.MapGet("/api/voice/state", (HttpContext context) =>
 {
-    var steamOf = Read("accounts.json")["accounts"]!.AsArray().OfType<JsonObject>().ToDictionary(a => (string)a["steamId"]!, a => (string)a["username"]!);
+    var steamOf = Accounts().ToDictionary(a => (string)a["steamId"]!, a => (string)a["username"]!);
     var peers = new JsonArray();
     foreach (var state in Read("states.json")["players"]!.AsArray().OfType<JsonObject>())
         if (steamOf.TryGetValue((string?)state["steamId"] ?? "", out var owner) && bindings.TryGetValue(owner, out var discordId))

@@ -291,8 +291,7 @@ void Discord_RunCallbacks(void) {
     int count = queued;
     Pending current[1024];
     memcpy(current, queue, sizeof(Pending) * count);
-    memmove(queue, queue + count, sizeof(Pending) * (queued - count));
-    queued -= count;
+    queued = 0;
     for (int i = 0; i < count; i++) {
         Pending p = current[i];
         switch (p.kind) {
